@@ -90,8 +90,8 @@ internal sealed class BestModelManager
                 {
                     if (!resp.IsSuccessStatusCode)
                         throw new InvalidOperationException($"The download site answered {(int)resp.StatusCode}.");
-                    await using var stream = await resp.Content.ReadAsStreamAsync(token);
-                    await using var fs = File.Create(zipPath);
+                    using var stream = await resp.Content.ReadAsStreamAsync(token);
+                    using var fs = File.Create(zipPath);
                     var buf = new byte[128 * 1024];
                     long total = 0;
                     double lastReport = 0;

@@ -775,7 +775,7 @@ sealed class MainForm : Form
     async Task CapturePngAsync(string filePath)
     {
         if (_web.CoreWebView2 == null) return;
-        await using var fs = File.Create(filePath);
+        using var fs = File.Create(filePath);
         await _web.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, fs);
     }
 
@@ -1382,8 +1382,8 @@ sealed class MainForm : Form
         if (!Paths.ValidId(sourceId) || !_lib.Registry.ContainsKey(sourceId)) { Fail("Import a track before finding beats."); return; }
         // The tempo range also applies to "analyse". That is harmless there, because its default
         // bpm of 120 always passes. For example, 29.9 or 240.1 BPM is refused, while 30 and 240
-        // are accepted, and NaN or infinity is rejected by IsFinite.
-        if (((operation != "analyse" && operation != "warp") || (mode != "groove" && mode != "grid") || !double.IsFinite(bpm) || bpm < 30 || bpm > 240))
+        // are accepted, and NaN or infinity is rejected.
+        if (((operation != "analyse" && operation != "warp") || (mode != "groove" && mode != "grid") || double.IsNaN(bpm) || double.IsInfinity(bpm) || bpm < 30 || bpm > 240))
         { Fail("Choose a target tempo between 30 and 240 BPM."); return; }
         if (stemIds == null) stemIds = new List<string>();
         // Stem re-timing only happens for "warp" and only with all four stems. Each stem must be
@@ -1630,15 +1630,15 @@ sealed class MainForm : Form
                     "--out-dir", job);
                 // The optional times are only passed when they are finite. firstBeat must be zero
                 // or later. outroOrigin and outroAt must fall after the downbeat.
-                if (firstBeat is double beatStart && double.IsFinite(beatStart) && beatStart >= 0)
+                if (firstBeat is double beatStart && !double.IsNaN(beatStart) && !double.IsInfinity(beatStart) && beatStart >= 0)
                 {
                     psi.ArgumentList.Add("--first-beat"); psi.ArgumentList.Add(beatStart.ToString(CultureInfo.InvariantCulture));
                 }
-                if (outroOrigin is double origin && double.IsFinite(origin) && origin > downbeat.Value)
+                if (outroOrigin is double origin && !double.IsNaN(origin) && !double.IsInfinity(origin) && origin > downbeat.Value)
                 {
                     psi.ArgumentList.Add("--outro-origin"); psi.ArgumentList.Add(origin.ToString(CultureInfo.InvariantCulture));
                 }
-                if (outroAt is double outroTime && double.IsFinite(outroTime) && outroTime > downbeat.Value)
+                if (outroAt is double outroTime && !double.IsNaN(outroTime) && !double.IsInfinity(outroTime) && outroTime > downbeat.Value)
                 {
                     psi.ArgumentList.Add("--outro-at"); psi.ArgumentList.Add(outroTime.ToString(CultureInfo.InvariantCulture));
                 }
@@ -2212,7 +2212,7 @@ sealed class MainForm : Form
 
     // Shared liveness clock for the watched workers: no output for the silent limit
     // means the worker is killed as stuck.
-    void NoteWorkerOutput() => Interlocked.Exchange(ref _workerLastOutput, Environment.TickCount64);
+    void NoteWorkerOutput() => Interlocked.Exchange(ref _workerLastOutput, Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency);
 
     static string CardText(ProcessStartInfo psi) =>
         psi.Environment.TryGetValue("DISCO_PREP_ONNX_CPU", out string forced) && forced == "1" ? " [CPU only]"
@@ -2268,7 +2268,7 @@ sealed class MainForm : Form
                     // A worker that exits on its own stops the timer here. Exited also disposes
                     // it, but that handler is only hooked after Start.
                     if (p.HasExited) { watchdog?.Dispose(); return; }
-                    long ticks = Environment.TickCount64 - Interlocked.Read(ref _workerLastOutput);
+                    long ticks = Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency - Interlocked.Read(ref _workerLastOutput);
                     if (ticks < WorkerSilentLimit.TotalMilliseconds) return;
                     watchdog?.Dispose();
                     _workerStuck = true;
