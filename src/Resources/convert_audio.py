@@ -9,7 +9,7 @@ import subprocess
 import sys
 
 sys.path.insert(0, os.path.dirname(os.path.abspath(__file__)))
-import library_wav  # noqa: E402
+import helper_io  # noqa: E402
 
 
 def find_ffmpeg():
@@ -40,16 +40,16 @@ def main(argv):
     # ffmpeg decodes to raw samples; the header is written here, so the file has the plain float format.
     run = subprocess.Popen(
         [ffmpeg, "-nostdin", "-hide_banner", "-loglevel", "error", "-i", source, "-vn", "-map", "0:a:0",
-         "-ac", str(library_wav.CHANNELS), "-ar", str(library_wav.RATE), "-f", "f32le", "-"],
+         "-ac", str(helper_io.CHANNELS), "-ar", str(helper_io.RATE), "-f", "f32le", "-"],
         stdout=subprocess.PIPE, stderr=subprocess.PIPE)
     size = 0
     with open(temp, "wb") as out:
-        out.write(library_wav.header(0))
+        out.write(helper_io.header(0))
         while chunk := run.stdout.read(1 << 20):
             out.write(chunk)
             size += len(chunk)
         out.seek(0)
-        out.write(library_wav.header(size))
+        out.write(helper_io.header(size))
     errors = run.stderr.read().decode("utf-8", "replace")
     if run.wait() != 0 or size == 0:
         os.remove(temp)
