@@ -1,47 +1,13 @@
 using System.Net;
-using System.Net.Sockets;
 
 namespace SleeveDiscoPrep.Tests;
 
 public class BestModelManagerTests : SupportFolder
 {
-    private readonly HttpListener _server = new();
+    private readonly HttpListener _server;
     private readonly string _url;
 
-    /// <summary>A download site on 127.0.0.1 that sends zeros: a few bytes, or a stream that never ends.</summary>
-    public BestModelManagerTests()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        _url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        _server.Prefixes.Add(_url);
-        _server.Start();
-        Task.Run(async () =>
-        {
-            while (_server.IsListening)
-            {
-                var context = await _server.GetContextAsync();
-                _ = Task.Run(async () =>
-                {
-                    try
-                    {
-                        bool endless = context.Request.Url!.AbsolutePath.Contains("endless");
-                        context.Response.SendChunked = endless;
-                        if (!endless) context.Response.ContentLength64 = 4096;
-                        var zeros = new byte[4096];
-                        do
-                        {
-                            await context.Response.OutputStream.WriteAsync(zeros, 0, zeros.Length);
-                            if (endless) await Task.Delay(20);
-                        } while (endless);
-                        context.Response.Close();
-                    }
-                    catch { }
-                });
-            }
-        });
-    }
+    public BestModelManagerTests() => _server = ServeZeros(out _url);
 
     private static string Staging => Path.Combine(Path.GetDirectoryName(Paths.BestModelFolder)!, ".bs-roformer-download");
 

@@ -195,7 +195,7 @@ async function play() {
     const { readers, frames } = await openReaders(activeTracks());
     if (!frames) { note('Add a track to play.'); return; }
     const p = playback = { token: crypto.randomUUID(), readers, frames, pos: 0 };
-    post('startOutput', { token: p.token, sampleRate: RATE, bufferFrames: S.settings?.audioBuffer === 'large' ? 8192 : 2048 });
+    post('startOutput', { token: p.token, sampleRate: RATE, bufferFrames: S.settings?.audioBuffer === 'large' ? 8192 : 2048, testSilence: !!window.testMode });
     post('playback', { playing: true });
     S.playing = true;
     const t0 = performance.now();
@@ -583,7 +583,6 @@ const clicks = {
   '#theme': () => {
     const theme = document.documentElement.dataset.theme === 'light' ? 'dark' : 'light';
     document.documentElement.dataset.theme = theme;
-    $('#theme').textContent = theme === 'light' ? 'Dark theme' : 'Light theme';
     post('theme', { theme });
   },
   '#open-settings': () => { $('#settings-error').textContent = ''; post('settings'); $('#settings').showModal(); },
