@@ -26,6 +26,8 @@ public class LibraryManagerTests : SupportFolder
 
         var listed = Assert.Single(_lib.ListMixes());
         Assert.Equal("Friday", listed["name"]!.GetValue<string>());
+        // MainForm's load reads the mix back from its file in Sessions.
+        Assert.Equal(source, JsonNode.Parse(File.ReadAllText(Path.Combine(Paths.Sessions, id + ".json")))!["disco"]!["sourceID"]!.GetValue<string>());
         var record = _lib.RecoveryRecord();
         Assert.Equal(id, record!["state"]!["id"]!.GetValue<string>());
         Assert.False(record["cleanExit"]!.GetValue<bool>());
