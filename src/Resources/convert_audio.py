@@ -4,21 +4,11 @@ Usage: convert_audio.py SOURCE DEST
 Decodes with ffmpeg (beside this script, else on PATH). On failure it exits non-zero with the reason on stderr.
 """
 import os
-import shutil
 import subprocess
 import sys
 
 sys.path.insert(0, os.path.dirname(os.path.abspath(__file__)))
 import helper_io  # noqa: E402
-
-
-def find_ffmpeg():
-    here = os.path.dirname(os.path.abspath(__file__))
-    for name in ("ffmpeg.exe", "ffmpeg"):
-        path = os.path.join(here, name)
-        if os.path.isfile(path):
-            return path
-    return shutil.which("ffmpeg")
 
 
 def fail(reason):
@@ -32,8 +22,8 @@ def main(argv):
     source, dest = argv[1], argv[2]
     if not os.path.isfile(source):
         fail("The audio file is missing.")
-    ffmpeg = find_ffmpeg()
-    if not ffmpeg:
+    ffmpeg = helper_io.find_tool("ffmpeg")
+    if not os.path.isabs(ffmpeg):
         fail("The audio decoder (ffmpeg) is missing.")
     # The WAV is written beside its destination first, so a failed run never leaves half a file in its place.
     temp = dest + ".partial"

@@ -12,7 +12,6 @@ warp --input WAV --analysis FILE --output OUT --bpm N --mode groove|grid [--firs
 import argparse
 import json
 import os
-import shutil
 import subprocess
 import sys
 import tempfile
@@ -116,7 +115,7 @@ def grid_map(beats, args, edits, analysis, duration):
 def stretch(source, dest, rubberband_args, work):
     """Rubber Band R3 on one file; the result becomes a standard library WAV."""
     out = os.path.join(work, "stretched.wav")
-    run = subprocess.run([shutil.which("rubberband") or "rubberband", "-3", "-q", *rubberband_args, source, out],
+    run = subprocess.run([helper_io.find_tool("rubberband"), "-3", "-q", *rubberband_args, source, out],
                          capture_output=True, text=True)
     if run.returncode != 0 or not os.path.exists(out):
         raise RuntimeError("Rubber Band could not stretch the audio: " + (run.stderr.strip() or f"exit {run.returncode}"))

@@ -9,7 +9,6 @@ JSON object whose "dj" says what was handed to the DJ software (null when nothin
 """
 import json
 import os
-import shutil
 import subprocess
 import sys
 import tempfile
@@ -51,7 +50,7 @@ def main(argv):
             source = pcm
         else:
             length = None
-        command = [shutil.which("ffmpeg") or "ffmpeg", "-nostdin", "-hide_banner", "-loglevel", "error", "-y",
+        command = [helper_io.find_tool("ffmpeg"), "-nostdin", "-hide_banner", "-loglevel", "error", "-y",
                    "-i", source, "-map_metadata", "-1"]
         for tag in ("title", "artist"):
             if options.get(tag):
@@ -65,7 +64,7 @@ def main(argv):
     dj = None
     if isinstance(options.get("dj"), dict) and options["dj"].get("bpm"):
         if length is None:
-            length = float(subprocess.run(["ffprobe", "-v", "error", "-show_entries", "format=duration", "-of", "csv=p=0", encoded],
+            length = float(subprocess.run([helper_io.find_tool("ffprobe"), "-v", "error", "-show_entries", "format=duration", "-of", "csv=p=0", encoded],
                                           capture_output=True, text=True).stdout.strip() or 0)
         # The entry names the file where the app then puts it.
         dj = dj_metadata.hand_off(dj_metadata.entry(destination, os.path.getsize(encoded), float(options["dj"]["bpm"]),

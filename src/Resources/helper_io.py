@@ -3,6 +3,7 @@ lines MainForm reads from their stdout."""
 import faulthandler
 import json
 import os
+import shutil
 import struct
 import sys
 
@@ -10,6 +11,15 @@ import numpy as np
 
 RATE = 44100
 CHANNELS = 2
+
+
+def find_tool(name):
+    """A program the helpers run (ffmpeg, ffprobe, rubberband): beside the helpers, else on PATH."""
+    here = os.path.dirname(os.path.abspath(__file__))
+    for candidate in (name + ".exe", name):
+        if os.path.isfile(os.path.join(here, candidate)):
+            return os.path.join(here, candidate)
+    return shutil.which(name) or name
 
 
 def header(data_bytes, bits=32):
