@@ -93,16 +93,18 @@ def main(argv):
     origin = int(round(args.outro_origin * RATE)) if args.outro_origin is not None else outro_at - intro_frames
 
     files = {}
+    silence = np.zeros((intro_frames, 2), np.float32)
     for role in ROLES:
-        intro = loop(audio[role], start, intro_frames) if role in roles else np.zeros((intro_frames, 2), np.float32)
+        intro = loop(audio[role], start, intro_frames) if role in roles else silence
         if variant == "fill" and role in roles and start >= bar_frames:
             intro = np.concatenate([intro[:-bar_frames], audio[role][start - bar_frames:start]])
         parts = [intro, audio[role][start:outro_at if args.outro else length]]
         if args.outro:
-            parts.append(loop(audio[role], origin, intro_frames) if role in roles else np.zeros((intro_frames, 2), np.float32))
+            parts.append(loop(audio[role], origin, intro_frames) if role in roles else silence)
+        edit = np.concatenate(parts)
         files[role] = os.path.join(args.out_dir, role + ".wav")
-        helper_io.write(files[role], np.concatenate(parts))
-    frames = len(parts[0]) + len(parts[1]) + (len(parts[2]) if args.outro else 0)
+        helper_io.write(files[role], edit)
+    frames = len(edit)  # the same for every stem
     emit("result", files=files,
          analysis={"bpm": args.bpm, "downbeat": round(downbeat, 4), "barSeconds": round(4 * beat, 4),
                    "drumsAtDownbeat": drums_play},
