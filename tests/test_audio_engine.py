@@ -44,7 +44,7 @@ def click_track(path, bpm=120.0, seconds=20.0, drums=True):
 @pytest.fixture(scope="module")
 def analysed(tmp_path_factory):
     folder = tmp_path_factory.mktemp("track")
-    track = click_track(folder / "track.wav")
+    track = click_track(folder / "track.wav", bpm=124.0, seconds=30.0)
     analysis = folder / "track.beats.json"
     code, lines, _ = run("disco_worker.py", "analyse", "--input", track, "--analysis", analysis)
     assert code == 0
@@ -56,10 +56,13 @@ def test_analyse_finds_the_tempo_and_the_musical_1(analysed):
     kinds = [line["kind"] for line in lines]
     assert "progress" in kinds and "previewAnalysis" in kinds and kinds[-1] == "analysis"
     analysis = lines[-1]["analysis"]
-    assert analysis["bpm"] == pytest.approx(120, abs=0.5)
-    assert len(analysis["beats"]) > 30
-    # The strong low note falls on 1.0 s, 3.0 s, 5.0 s…: the musical 1 is one of those beats.
-    assert (analysis["downbeat"] - 1.0) % 2.0 == pytest.approx(0, abs=0.03) or (analysis["downbeat"] - 1.0) % 2.0 == pytest.approx(2.0, abs=0.03)
+    # aubio's beats sit on 512-sample hops, so their gaps alternate around the true period of 60 / 124 s.
+    assert analysis["bpm"] == pytest.approx(124, abs=0.3)
+    assert len(analysis["beats"]) > 50
+    # The strong low note falls on the second beat of each bar: the musical 1 is one of those beats.
+    bar = 4 * 60 / 124
+    off = (analysis["downbeat"] - 0.5 - bar / 4) % bar
+    assert min(off, bar - off) < 0.03
     with open(analysis_file) as f:
         assert json.load(f) == analysis
 
@@ -75,7 +78,7 @@ def test_groove_warp_changes_the_length_by_the_tempo_ratio(analysed, tmp_path):
     metadata = lines[-1]["metadata"]
     frames = len(helper_io.read_library(str(out)))
     assert metadata["frames"] == frames and metadata["mode"] == "groove"
-    assert frames / (20 * RATE) == pytest.approx(metadata["sourceBpm"] / 150, rel=0.01)
+    assert frames / (30 * RATE) == pytest.approx(metadata["sourceBpm"] / 150, rel=0.01)
 
 
 def test_grid_warp_puts_each_stem_on_an_even_grid(analysed, tmp_path):

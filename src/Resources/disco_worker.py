@@ -46,9 +46,10 @@ def describe(beats, mono, duration):
     beats = [round(b, 4) for b in beats]
     bpm = 0.0
     if len(beats) > 1:
-        # The median gap numbers the beats (a missed beat leaves a gap of two); a line through them gives the period.
-        gap = float(np.median(np.diff(beats)))
-        numbers = np.round((np.array(beats) - beats[0]) / gap)
+        # Each gap, in median gaps, numbers a beat from the one before (a missed beat leaves a gap of two); a line
+        # through them gives the period.
+        gaps = np.diff(beats)
+        numbers = np.concatenate(([0], np.cumsum(np.maximum(1, np.round(gaps / float(np.median(gaps)))))))
         bpm = 60.0 / float(np.polyfit(numbers, beats, 1)[0])
     strength = low_band_strength(mono, beats)
     phases = [strength[p::BEATS_PER_BAR].mean() if len(strength[p::BEATS_PER_BAR]) else 0 for p in range(BEATS_PER_BAR)]
