@@ -134,8 +134,13 @@ async function runDiscoIntegrationTests() {
     }],
     ['DJ edit', async () => {
       $('#edit-bars').value = '4';
+      // Keep and Discard show only between the edit and the choice.
+      const shown = () => getComputedStyle($('#edit-result')).display !== 'none';
+      expect(!shown(), 'Keep and Discard show before an edit');
       const r = await qaWait('receiveDJEdit|djEditFailed|nativeError', djEdit);
-      expect(r.name === 'receiveDJEdit' && r.args[0].length === 4, r.args[0]);
+      expect(r.name === 'receiveDJEdit' && r.args[0].length === 4 && shown(), r.args[0]);
+      $('#edit-keep').click();
+      expect(!shown(), 'Keep and Discard stay after Keep');
       return r.args[2];
     }],
     ['export of the warped track', async () => {
