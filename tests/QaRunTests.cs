@@ -99,16 +99,18 @@ public class QaRunTests : SupportFolder
     public void PipelineRunSplitsTheTrackIntoFourLibraryStems()
     {
         var log = Path.Combine(Reports, "win-native.log");
+        JsonObject Registry() => File.Exists(Paths.RegistryFile) ? JsonNode.Parse(File.ReadAllText(Paths.RegistryFile))!.AsObject() : new();
         var run = Start(null, "--pipeline-test", ClickTrack(Path.Combine(Support, "track.wav"), 6), Path.Combine(Reports, "pipeline.json"),
             "--ui-report", Path.Combine(Reports, "ui.json"));
         try
         {
-            for (int i = 0; i < 900 && !(File.Exists(log) && File.ReadAllText(log).Contains("SEP_DONE")); i++) Thread.Sleep(200);
+            // MainForm logs SEP_DONE before its UI thread moves the stems into the Library: wait for the registry.
+            for (int i = 0; i < 900 && Registry().Count < 4; i++) Thread.Sleep(200);
         }
         finally { End(run); }
 
         Assert.Contains("SEP_DONE exit=0 stems=4 cancelled=False", File.ReadAllText(log));
-        var registry = JsonNode.Parse(File.ReadAllText(Paths.RegistryFile))!.AsObject();
+        var registry = Registry();
         Assert.Equal(new[] { "Bass", "Drums", "Other", "Vocals" }, registry.Select(kv => kv.Value!["role"]!.GetValue<string>()).OrderBy(r => r));
         Assert.All(registry, kv => Assert.True(File.Exists(Path.Combine(Paths.Library, kv.Key + ".wav"))));
     }
