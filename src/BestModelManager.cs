@@ -21,6 +21,7 @@ internal sealed class BestModelManager
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(30) };
 
     private CancellationTokenSource? _cts;
+    private Task _download = Task.CompletedTask;
     private double _fraction;
 
     public bool IsDownloading => _cts != null;
@@ -69,17 +70,20 @@ internal sealed class BestModelManager
         // Only one download runs at a time; a second call is ignored and its onFinish is never
         // called.
         if (_cts != null) return;
-        _cts = new CancellationTokenSource();
-        var token = _cts.Token;
+        var cts = _cts = new CancellationTokenSource();
+        var token = cts.Token;
         _fraction = 0;
         var parent = Path.GetDirectoryName(Paths.BestModelFolder)!;
         Directory.CreateDirectory(parent);
         var staging = Path.Combine(parent, ".bs-roformer-download");
 
-        Task.Run(async () =>
+        var previous = _download;
+        _download = Task.Run(async () =>
         {
             try
             {
+                // A cancelled download may still be unwinding in the same staging folder; it ends first.
+                await previous;
                 // Leftovers from an earlier interrupted run are removed first.
                 if (Directory.Exists(staging)) Directory.Delete(staging, true);
                 Directory.CreateDirectory(staging);
@@ -151,7 +155,8 @@ internal sealed class BestModelManager
                 if (Directory.Exists(Paths.BestModelFolder)) Directory.Delete(Paths.BestModelFolder, true);
                 Directory.Move(ready, Paths.BestModelFolder);
                 try { Directory.Delete(staging, true); } catch { }
-                _cts = null;
+                // A newer download's _cts is left alone.
+                Interlocked.CompareExchange(ref _cts, null, cts);
                 _fraction = 0;
                 onFinish(null);
             }

@@ -41,6 +41,21 @@ public class BestModelManagerTests : SupportFolder
         Assert.Equal(false, best.State()["installed"]);
     }
 
+    [Fact]
+    public void ADownloadStartedRightAfterACancelIsNotBrokenByTheCancelledOne()
+    {
+        var best = new BestModelManager();
+        best.StartDownload(_url + "endless.zip", _ => { }, _ => { });
+        for (int i = 0; i < 300 && !File.Exists(Path.Combine(Staging, "model.zip")); i++) Thread.Sleep(50);
+
+        best.Cancel();
+        var finished = new TaskCompletionSource<string?>();
+        best.StartDownload(_url + "late/model.zip", _ => { }, error => finished.TrySetResult(error));
+        Assert.True(best.IsDownloading);
+        Assert.True(finished.Task.Wait(30_000));
+        Assert.Equal("The download didn’t match the official model, so it wasn’t used.", finished.Task.Result);
+    }
+
     public new void Dispose()
     {
         _server.Stop();

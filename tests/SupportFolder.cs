@@ -28,8 +28,8 @@ public abstract class SupportFolder : IDisposable
         return path;
     }
 
-    /// <summary>A download site on 127.0.0.1 that sends zeros: 4096 bytes, or under a path with "endless" in it a
-    /// stream that never ends.</summary>
+    /// <summary>A download site on 127.0.0.1 that sends zeros: 4096 bytes, under a path with "late" in it a second
+    /// later, or under a path with "endless" in it a stream that never ends.</summary>
     protected static HttpListener ServeZeros(out string url)
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -49,6 +49,7 @@ public abstract class SupportFolder : IDisposable
                     try
                     {
                         bool endless = context.Request.Url!.AbsolutePath.Contains("endless");
+                        if (context.Request.Url.AbsolutePath.Contains("late")) await Task.Delay(1000);
                         context.Response.SendChunked = endless;
                         if (!endless) context.Response.ContentLength64 = 4096;
                         var zeros = new byte[4096];
