@@ -327,7 +327,7 @@ internal static class GraphicsCard
         {
             // Kills the whole process tree, not just the helper.
             try { p.Kill(true); } catch { }
-            return (Array.Empty<string>(), "the check took too long (the graphics card may have stopped responding)", null, stderr.ToString());
+            lock (stderr) return (Array.Empty<string>(), "the check took too long (the graphics card may have stopped responding)", null, stderr.ToString());
         }
         p.WaitForExit(); // flush the async output/error readers
         string s;

@@ -334,6 +334,8 @@ internal sealed class LibraryManager
         var stillUsed = ProtectedAudio(keep, doomed);
         foreach (var t in tracks.Where(t => !doomed.Contains(t.id))) stillUsed.UnionWith(t.used);
 
+        // Read before the move, which may bin the record's disco sourceID file and so void it.
+        var recoveryId = RecoveryRecord()?["state"]?["id"]?.GetValue<string>();
         long freed = 0;
         var moved = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         MoveToBin(going.Count == 1 ? "deleted track" : "deleted tracks", batch =>
@@ -365,9 +367,6 @@ internal sealed class LibraryManager
             }
         });
 
-        // This runs after the move, so RecoveryRecord reads the disco sourceID file again. If that
-        // file was just binned, the record comes back null and recovery is left in place.
-        var recoveryId = RecoveryRecord()?["state"]?["id"]?.GetValue<string>();
         if (recoveryId is not null && doomed.Contains(recoveryId))
             try { File.Delete(Paths.RecoveryFile); } catch { }
 

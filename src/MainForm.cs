@@ -1248,7 +1248,8 @@ sealed class MainForm : Form
                     process.WaitForExit();
                     exitCode = process.ExitCode;
                     ClearActiveProcess(process);
-                    lock (stderr) _stderrText = stderr.ToString();
+                    // The worker's own error line, when it sent one, wins over the raw stderr.
+                    lock (stderr) if (_stderrText.Length == 0) _stderrText = stderr.ToString();
                     // The stems list is copied here because HandleWorkerLine may replace
                     // _pendingStems.
                     stemsSnapshot = _pendingStems.ToList();
@@ -1261,7 +1262,7 @@ sealed class MainForm : Form
                     {
                         // Stems from the failed attempt are dropped so the retry cannot mix its
                         // output with a crashed run's output.
-                        _pendingStems.Clear(); TryDeleteDir(stemDir);
+                        _pendingStems.Clear(); TryDeleteDir(stemDir); _stderrText = "";
                         Call("nativeProgress", retryNote, 0.0);
                         continue;
                     }
@@ -2132,6 +2133,8 @@ sealed class MainForm : Form
                 using (var process = Process.Start(psi))
                 {
                     if (process == null) return;
+                    // Stderr is drained too, so the script can't block on a full pipe.
+                    _ = process.StandardError.ReadToEndAsync();
                     string stdout = process.StandardOutput.ReadToEnd();
                     process.WaitForExit();
                     // The flush reports how many entries were added. Empty or non-JSON output
