@@ -978,7 +978,7 @@ sealed class MainForm : Form
                     || _best.IsInstalled() || _best.IsDownloading
                     || GraphicsCard.Hardware() != "fast") return;
                 AppLog.Write("Best quality: the graphics card passed the check, so the Best download is offered");
-                Call("offerBestModel", new Dictionary<string, object> { ["bytes"] = 189211451L });
+                Call("offerBestModel", new Dictionary<string, object> { ["bytes"] = BestModelManager.BestModelSize });
             }));
             return;
         }
@@ -2159,7 +2159,7 @@ sealed class MainForm : Form
         // variable on psi, the retry loops always end.
         bool abnormal = AppLog.Crashed(exitCode) || stuck;
         // Exit code 86 means the graphics card gave broken results; it is retried like a crash.
-        bool distrust = exitCode == 86;
+        bool distrust = exitCode == GraphicsCard.BadResultsExit;
         if (!abnormal && !distrust) return null;
         string code = $"code 0x{(uint)exitCode:X8}";
         // A CPU-forced failure means the CPU path itself dies.
