@@ -54,13 +54,13 @@ internal static class GraphicsCard
         var found = new List<string>();
         try
         {
-            using var class4d36 = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}");
-            foreach (var name in class4d36?.GetSubKeyNames() ?? Array.Empty<string>())
+            using var displayAdapters = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}");
+            foreach (var name in displayAdapters?.GetSubKeyNames() ?? Array.Empty<string>())
             {
                 if (name.Length != 4 || !name.All(char.IsDigit)) continue; // numbered adapter subkeys only; the rest are config
                 try
                 {
-                    using var adapter = class4d36!.OpenSubKey(name);
+                    using var adapter = displayAdapters!.OpenSubKey(name);
                     var desc = adapter?.GetValue("DriverDesc")?.ToString() ?? "";
                     var ver = adapter?.GetValue("DriverVersion")?.ToString() ?? "";
                     if (desc.Length > 0) found.Add($"{desc} (driver {ver})");
@@ -232,14 +232,14 @@ internal static class GraphicsCard
             }
 
             // Test runs skip the saved verdict and always run the check.
-            var allowed = TestMode == null ? ReadCached(fingerprint, appVersion, best != null) : null;
+            var cached = TestMode == null ? ReadCached(fingerprint, appVersion, best != null) : null;
             string summary;
             JsonNode? details = null;
             string log;
-            if (allowed.HasValue)
+            if (cached.HasValue)
             {
-                lock (Gate) { _allowed = allowed.Value.allowed; }
-                AppLog.Write("Graphics card check (saved): " + allowed.Value.summary + " -> " + Verdict(allowed.Value.allowed));
+                lock (Gate) { _allowed = cached.Value.allowed; }
+                AppLog.Write("Graphics card check (saved): " + cached.Value.summary + " -> " + Verdict(cached.Value.allowed));
                 return;
             }
 

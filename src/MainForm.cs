@@ -591,8 +591,8 @@ sealed class MainForm : Form
             case "cleanLibrary":
                 try
                 {
-                    var (v1cFiles, v1cBytes, v1cEmpty) = _lib.CleanLibrary(ReadStringArray(m["keep"]), m["current"]?.GetValue<string>());
-                    Call("libraryCleaned", new Dictionary<string, object> { ["files"] = v1cFiles, ["bytes"] = v1cBytes, ["empty"] = v1cEmpty });
+                    var (removed, freed, empty) = _lib.CleanLibrary(ReadStringArray(m["keep"]), m["current"]?.GetValue<string>());
+                    Call("libraryCleaned", new Dictionary<string, object> { ["files"] = removed, ["bytes"] = freed, ["empty"] = empty });
                     Call("receiveMixes", _lib.ListMixes());
                 }
                 catch (Exception ex) { Fail("Could not clean up: " + ex.Message); }
@@ -800,8 +800,8 @@ sealed class MainForm : Form
     {
         // A fresh result slot per run.
         string slot = Guid.NewGuid().ToString("N");
-        string tcsKey = "__sleeveTest_" + slot;
-        string wrapper = $@"(async()=>{{try{{const v=await(async()=>{{{bodyJs}}})();window.{tcsKey}={{passed:true,result:v}};}}catch(e){{window.{tcsKey}={{passed:false,error:String(e?.message||e),details:String(e?.stack||'')}};}}}})();";
+        string resultKey = "__sleeveTest_" + slot;
+        string wrapper = $@"(async()=>{{try{{const v=await(async()=>{{{bodyJs}}})();window.{resultKey}={{passed:true,result:v}};}}catch(e){{window.{resultKey}={{passed:false,error:String(e?.message||e),details:String(e?.stack||'')}};}}}})();";
         await EvalAsync(wrapper);
         // A JS test report gets 22 minutes, polled every 250 ms. On timeout, a failed report is
         // written.
@@ -809,7 +809,7 @@ sealed class MainForm : Form
         while (DateTime.UtcNow < deadline)
         {
             await Task.Delay(250);
-            string json = await EvalAsync($"window.{tcsKey}?JSON.stringify(window.{tcsKey}):''");
+            string json = await EvalAsync($"window.{resultKey}?JSON.stringify(window.{resultKey}):''");
             // ExecuteScriptAsync returns JSON, so an empty JS string arrives as "\"\"" and is
             // treated as no result yet.
             if (!string.IsNullOrEmpty(json) && json != "\"\"" && json != "null")
@@ -2271,11 +2271,11 @@ sealed class MainForm : Form
                     // A worker that exits on its own stops the timer here. Exited also disposes
                     // it, but that handler is only hooked after Start.
                     if (p.HasExited) { watchdog?.Dispose(); return; }
-                    long ticks = Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency - Interlocked.Read(ref _workerLastOutput);
-                    if (ticks < WorkerSilentLimit.TotalMilliseconds) return;
+                    long silentMs = Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency - Interlocked.Read(ref _workerLastOutput);
+                    if (silentMs < WorkerSilentLimit.TotalMilliseconds) return;
                     watchdog?.Dispose();
                     _workerStuck = true;
-                    AppLog.Write($"{phase}: no progress for {ticks / 1000} seconds; stopping the stuck audio engine");
+                    AppLog.Write($"{phase}: no progress for {silentMs / 1000} seconds; stopping the stuck audio engine");
                     // The whole process tree is killed, so helper processes spawned by the Python
                     // worker go too. The caller's ReadLine loop then ends and the exit is reported
                     // with stuck=True.
