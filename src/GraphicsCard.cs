@@ -233,9 +233,6 @@ internal static class GraphicsCard
 
             // Test runs skip the saved verdict and always run the check.
             var cached = TestMode == null ? ReadCached(fingerprint, appVersion, best != null) : null;
-            string summary;
-            JsonNode? details = null;
-            string log;
             if (cached.HasValue)
             {
                 lock (Gate) { _allowed = cached.Value.allowed; }
@@ -243,11 +240,7 @@ internal static class GraphicsCard
                 return;
             }
 
-            var result = RunCheck(makeStartInfo, best); // throws when the result file can't be read
-            string[] newAllowed = result.allowed;
-            summary = result.summary;
-            details = result.details;
-            log = result.stderr;
+            var (newAllowed, summary, details, log) = RunCheck(makeStartInfo, best); // throws when the result file can't be read
             // The verdict takes effect before it is saved, so a failed save still leaves it in
             // force for this session.
             lock (Gate) { _allowed = newAllowed; }

@@ -1384,7 +1384,7 @@ sealed class MainForm : Form
         // The tempo range also applies to "analyse". That is harmless there, because its default
         // bpm of 120 always passes. For example, 29.9 or 240.1 BPM is refused, while 30 and 240
         // are accepted, and NaN or infinity is rejected.
-        if (((operation != "analyse" && operation != "warp") || (mode != "groove" && mode != "grid") || double.IsNaN(bpm) || double.IsInfinity(bpm) || bpm < 30 || bpm > 240))
+        if ((operation != "analyse" && operation != "warp") || (mode != "groove" && mode != "grid") || double.IsNaN(bpm) || double.IsInfinity(bpm) || bpm < 30 || bpm > 240)
         { Fail("Choose a target tempo between 30 and 240 BPM."); return; }
         if (stemIds == null) stemIds = new List<string>();
         // Stem re-timing only happens for "warp" and only with all four stems. Each stem must be
@@ -1857,7 +1857,7 @@ sealed class MainForm : Form
                 // A cancel is checked before the exit code, so a killed encoder reports "Export
                 // cancelled." and not an encoding failure.
                 if (_cancelled) throw new InvalidOperationException("Export cancelled.");
-                if (exitCode != 0) throw new InvalidOperationException("Encoding failed. " + stderr?.ToString());
+                if (exitCode != 0) throw new InvalidOperationException("Encoding failed. " + stderr.ToString());
                 JsonNode encodeDj = null;
                 try { encodeDj = (JsonNode.Parse(stdout) as JsonObject)?["dj"]; } catch { }
                 // The encoder writes to its own temp name, and the destination is replaced only
